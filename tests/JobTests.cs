@@ -122,11 +122,11 @@ namespace BoxClientInitService.Tests
             domain.DoCallBack(Program.InitService);
             AppDomain.Unload(domain);
 
-            string asked = Path.Combine(root, "config", "TbBoxService", "asked.txt");
+            string asked = Installed(root, "asked.txt");
             for (int i = 0; i < 100 && (!File.Exists(asked) || Directory.Exists(Path.Combine(root, "TbBoxService"))); i++)
                 Thread.Sleep(100);
             Assert.Equal("install", File.ReadAllText(asked).Trim());
-            Assert.True(File.Exists(Path.Combine(root, "config", "TbBoxService", "TbBoxService.exe")));
+            Assert.True(File.Exists(Installed(root, "TbBoxService.exe")));
             Assert.False(Directory.Exists(Path.Combine(root, "TbBoxService")));
         }
     }
