@@ -101,7 +101,7 @@ namespace BoxClientInitService
             if (RegisterKey != null)
             {
                 //注册项\InprocServer32的赋项的值，会记录这个ActiveX控件的绝对路径
-                if (String.Compare(Path.GetDirectoryName(RegisterKey.OpenSubKey("InprocServer32").GetValue("").ToString()).ToString(), strVcameraPath, true) == 0)
+                if (String.Compare(Path.GetDirectoryName(RegisterKey.OpenSubKey("InprocServer32")?.GetValue("") as string), strVcameraPath, true) == 0)
                     return true;
                 else
                     return false;
@@ -220,7 +220,8 @@ namespace BoxClientInitService
                 {
                     string folderName = Path.GetFileName(folder);
                     string destFolder1 = Path.Combine(destFolder, folderName);
-                    CopyFolder(folder, destFolder1);
+                    if (!CopyFolder(folder, destFolder1))
+                        isSeccess = false;
                 }
             }
             catch

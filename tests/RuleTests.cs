@@ -39,6 +39,9 @@ namespace BoxClientInitService.Tests
             Assert.Equal("nested", File.ReadAllText(Path.Combine(dest, "sub", "b.txt")));
             Assert.Equal("kept", File.ReadAllText(Path.Combine(dest, "other.txt")));
 
+            // A locked file in a subfolder fails the whole copy, so the caller keeps the setup folder.
+            using (new FileStream(Path.Combine(dest, "sub", "b.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.False(Program.CopyFolder(source, dest));
             Assert.False(Program.CopyFolder(Path.Combine(source, "missing"), dest));
         }
     }
