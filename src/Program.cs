@@ -122,12 +122,12 @@ namespace BoxClientInitService
            
             if (File.Exists(strAppDataPath + "\\TbBoxService.exe"))
             {
-                long strTbServiceVer = GetVer(strTbBoxServicePath);
-                long strAppDataVer = GetVer(strAppDataPath);
+                long tbServiceVer = GetVer(strTbBoxServicePath);
+                long appDataVer = GetVer(strAppDataPath);
                 // A missing or unparsable version.txt reads as 0. With no installed version file,
                 // any positive bundled version counts as newer; with no bundled version file, an
                 // upgrade never happens.
-                if (strTbServiceVer <= strAppDataVer)
+                if (tbServiceVer <= appDataVer)
                     isSeccess = false;
                 else
                     bIsDifferentVer = true;
