@@ -219,8 +219,8 @@ namespace BoxClientInitService
                 foreach (string folder in arrFolders)
                 {
                     string folderName = Path.GetFileName(folder);
-                    string destFolder1 = Path.Combine(destFolder, folderName);
-                    if (!CopyFolder(folder, destFolder1))
+                    string destSubFolder = Path.Combine(destFolder, folderName);
+                    if (!CopyFolder(folder, destSubFolder))
                         isSeccess = false;
                 }
             }
